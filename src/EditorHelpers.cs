@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UnityEngine.UI;
 using UnityEditor;
 using VRM;
 
@@ -298,6 +297,29 @@ internal class EditorHelpers {
 				].GetInstanceID()
 			);
 		}
+	}
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	internal static T0[] LoadObjectReferences<T0>(string key) where T0:UnityEngine.Object {
+		int count = EditorPrefs.GetInt(
+			key+Module.s<string>(727099685),
+			0
+		);
+		T0[] objects = new T0[count];
+		for(int i = 0;i<count;i++) {
+			objects[
+				i
+			] = EditorUtility.InstanceIDToObject(
+				EditorPrefs.GetInt(
+					string.Format(
+						Module.u<string>(-1479836339),
+						key,
+						i
+					),
+					-1
+				)
+			) as T0;
+		}
+		return objects;
 	}
 	/// <summary>
 	/// Returns the number of levels including root, so a leaf gives 1 and a root with one child

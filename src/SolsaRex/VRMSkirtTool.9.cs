@@ -4,7 +4,6 @@ using VRM;
 using UnityEngine.SceneManagement;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using UnityEngine.UI;
 
 namespace SolsaRex
 {
@@ -65,6 +64,14 @@ namespace SolsaRex
             public float OffsetBottomZ = 0;
             [SerializeField]
             public float RadiusBottom = 0.1f;
+
+            /// <summary>
+            /// Values of PositionType.
+            /// </summary>
+            public static class BondePositionType
+            {
+                public const int Depressed = 1;
+            }
 
             /// <summary>
             /// Writes every field to EditorPrefs under keys formed as the given name followed by a

@@ -31,32 +31,6 @@ namespace SolsaRex
         Transform leftHand;
         List<Transform> collectedBones;
 
-
-        [SerializeField] public bool gizmo;
-
-        [SerializeField] public GameObject avatar;
-        [SerializeField] public Transform[] rootBones;
-        [SerializeField] public bool excludeRoot;
-
-        [SerializeField] public ColliderSetting upperLeg;
-        [SerializeField] public ColliderSetting lowerLeg;
-
-        [SerializeField] public bool vrmSpringBoneToolGroup;
-        [SerializeField] public bool vrmSpringBoneToolLowerArms;
-        [SerializeField] public bool vrmSpringBoneToolHands;
-        [SerializeField] public bool vrmSpringBoneGroup;
-        [SerializeField] public Transform center;
-
-        [SerializeField] public float stiffnessForce;
-        [SerializeField] public float gravityPower;
-        [SerializeField] public float dragForce;
-        [SerializeField] public float hitRadius;
-
-        /// <summary>
-        /// for scroll position
-        /// </summary>
-        [SerializeField] public Vector2 scroll;
-
         static string PassThrough(string text)
         {
             return text;
