@@ -56,34 +56,34 @@ namespace SolsaRex
             if (setting.Group) {
                 var so = new SerializedObject(setting);
                 if (bind) {
-                    var f = so.FindProperty("positive");
+                    var f = so.FindProperty("BoneSpecific");
                     EditorGUILayout.PropertyField(f, new GUIContent("横方向ボーンの向いている向き"));
                     bind = f.boolValue;
                 }
                 var groupOptions = new GUIContent[] { new GUIContent("対象となるボーンを自動走査する"), new GUIContent("ボーンを手動で選択する") };
                 var popupValues = new int[] { 0, 1 };
-                EditorGUILayout.IntPopup(so.FindProperty("AutoSearchMode"), groupOptions, popupValues, new GUIContent("ボーンの選択方法"));
+                EditorGUILayout.IntPopup(so.FindProperty("PositionType"), groupOptions, popupValues, new GUIContent("ボーンの選択方法"));
                 Hr();
                 EditorGUILayout.Slider(so.FindProperty("Radius"), 0, 2, new GUIContent("コライダー径（大腿）"));
                 EditorGUILayout.PropertyField(so.FindProperty("OffsetTopY"), new GUIContent("コライダー位置補正　大腿部の上部"));
                 EditorGUILayout.PropertyField(so.FindProperty("OffsetBottomY"), new GUIContent("コライダー位置補正　ひざ下の下部"));
                 Hr();
                 if (bind) {
-                    EditorGUILayout.Slider(so.FindProperty("dirX"), 0, 1, new GUIContent("横方向ボーンのX成分（左右方向）"));
-                    EditorGUILayout.Slider(so.FindProperty("dirY"), -1, 1, new GUIContent("横方向ボーンのY成分（上下方向）"));
+                    EditorGUILayout.Slider(so.FindProperty("RadiusTop"), 0, 1, new GUIContent("横方向ボーンのX成分（左右方向）"));
+                    EditorGUILayout.Slider(so.FindProperty("OffsetTopX"), -1, 1, new GUIContent("横方向ボーンのY成分（上下方向）"));
                 } else {
-                    EditorGUILayout.Slider(so.FindProperty("dirX"), 0, 1, new GUIContent("横方向ボーンのX成分（左右方向）"));
-                    EditorGUILayout.Slider(so.FindProperty("dirY"), -1, 1, new GUIContent("横方向ボーンのY成分（上下方向）"));
+                    EditorGUILayout.Slider(so.FindProperty("RadiusTop"), 0, 1, new GUIContent("横方向ボーンのX成分（左右方向）"));
+                    EditorGUILayout.Slider(so.FindProperty("OffsetTopX"), -1, 1, new GUIContent("横方向ボーンのY成分（上下方向）"));
                 }
                 EditorGUILayout.IntSlider(so.FindProperty("VerticalCount"), 1, 10, new GUIContent("縦方向の粒の数（1～10推奨、足付け根側）"));
                 EditorGUILayout.Slider(so.FindProperty("HorizontalForward"), -1, 1, new GUIContent("横方向の粒の前後方向位置（-1が後ろ（体側）寄り、1が前寄り）"));
-                EditorGUILayout.Slider(so.FindProperty("HorizontalUp"), -1, 1, new GUIContent("横方向の粒の上下方向位置"));
-                EditorGUILayout.Slider(so.FindProperty("HorizontalDist"), 0, 2, new GUIContent("横方向の粒の間隔"));
+                EditorGUILayout.Slider(so.FindProperty("OffsetTopZ"), -1, 1, new GUIContent("横方向の粒の上下方向位置"));
+                EditorGUILayout.Slider(so.FindProperty("RadiusBottom"), 0, 2, new GUIContent("横方向の粒の間隔"));
                 EditorGUILayout.Slider(so.FindProperty("HorizontalWidth"), 0, 4, new GUIContent("横方向の粒の広がり"));
                 EditorGUILayout.IntSlider(so.FindProperty("HorizontalCount"), 0, 10, new GUIContent("横方向の粒の数"));
                 if (!bind) {
-                    EditorGUILayout.Slider(so.FindProperty("TiltForward"), -1, 1, new GUIContent("コライダーの前後方向の傾き"));
-                    EditorGUILayout.Slider(so.FindProperty("TiltSide"), -1, 1, new GUIContent("コライダーの左右方向の傾き"));
+                    EditorGUILayout.Slider(so.FindProperty("OffsetBottomZ"), -1, 1, new GUIContent("コライダーの前後方向の傾き"));
+                    EditorGUILayout.Slider(so.FindProperty("OffsetBottomX"), -1, 1, new GUIContent("コライダーの左右方向の傾き"));
                 }
                 so.ApplyModifiedProperties();
             }
@@ -221,11 +221,11 @@ namespace SolsaRex
                 // framed in the scene view after the properties are applied.
                 var avatar = vrmSkirtTool.avatar;
                 EditorGUILayout.PropertyField(so.FindProperty("avatar"), new GUIContent("モデルオブジェクト"));
-                EditorGUILayout.Slider(so.FindProperty("showWeight"), 0f, 4f, new GUIContent("表示状態のウエイト"));
-                EditorGUILayout.Slider(so.FindProperty("weight"), 0f, 2f, new GUIContent("一括変更強さ"));
+                EditorGUILayout.Slider(so.FindProperty("stiffnessForce"), 0f, 4f, new GUIContent("表示状態のウエイト"));
+                EditorGUILayout.Slider(so.FindProperty("gravityPower"), 0f, 2f, new GUIContent("一括変更強さ"));
                 EditorGUILayout.Slider(so.FindProperty("dragForce"), 0f, 1f, new GUIContent("減衰strength"));
                 EditorGUILayout.Slider(so.FindProperty("hitRadius"), 0f, 0.5f, new GUIContent("当たり判定の半径"));
-                EditorGUILayout.PropertyField(so.FindProperty("gravityDir"), new GUIContent("重力の向き"));
+                EditorGUILayout.PropertyField(so.FindProperty("center"), new GUIContent("重力の向き"));
                 so.ApplyModifiedProperties();
                 if (vrmSkirtTool.avatar != avatar) {
                     Selection.activeGameObject = vrmSkirtTool.avatar;
@@ -331,14 +331,14 @@ namespace SolsaRex
                     vrmSkirtTool.rootBones = new Transform[0];
                     drawPreview = false;
                 }
-                EditorGUILayout.PropertyField(so.FindProperty("colliderGroup"), new GUIContent("コライダーグループ"));
+                EditorGUILayout.PropertyField(so.FindProperty("excludeRoot"), new GUIContent("コライダーグループ"));
                 Hr();
                 ColliderSettingField(vrmSkirtTool.upperLeg, "大腿コライダー 初期設定B", true);
                 ColliderSettingField(vrmSkirtTool.lowerLeg, "ひざ下コライダー 初期設定", false);
                 vrmSkirtTool.vrmSpringBoneToolGroup = EditorGUILayout.BeginFoldoutHeaderGroup(vrmSkirtTool.vrmSpringBoneToolGroup, "【-】SpringBoneパラメーター設定");
                 if (vrmSkirtTool.vrmSpringBoneToolGroup) {
-                    EditorGUILayout.PropertyField(so.FindProperty("preview"), new GUIContent("編集モード表示"));
-                    EditorGUILayout.PropertyField(so.FindProperty("editor"), new GUIContent("Reset完了状態表示"));
+                    EditorGUILayout.PropertyField(so.FindProperty("vrmSpringBoneToolLowerArms"), new GUIContent("編集モード表示"));
+                    EditorGUILayout.PropertyField(so.FindProperty("vrmSpringBoneToolHands"), new GUIContent("Reset完了状態表示"));
                     EditorGUILayout.HelpBox("大腿コライダーの初期設定を選べます。", MessageType.Info);
                     if (GUILayout.Button("初期設定B")) {
                         Undo.RecordObject(vrmSkirtTool, "SkirtTool 初期設定B");
