@@ -116,35 +116,35 @@ namespace SolsaRex
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void EditorPrefsGet(string name)
             {
-                Group = EditorPrefs.GetBool(name + Module.r<string>(770424963), false);
+                Group = EditorPrefs.GetBool(name + Module.q<string>(-961366690), false);
                 BoneSpecific = EditorPrefs.GetBool(name + Module.u<string>(-1575248179), false);
                 // Falls back to false when the key is absent, although a freshly created instance
                 // starts this field at true.
-                BoneSpecificCulling = EditorPrefs.GetBool(name + Module.s<string>(1517258941), false);
-                BoneSpecificCullingMore = EditorPrefs.GetBool(name + Module.u<string>(1636034824), false);
+                BoneSpecificCulling = EditorPrefs.GetBool(name + Module.t<string>(-1936648859), false);
+                BoneSpecificCullingMore = EditorPrefs.GetBool(name + Module.t<string>(-1055894253), false);
 
-                PositionType = EditorPrefs.GetInt(name + Module.s<string>(1097155974), 0);
+                PositionType = EditorPrefs.GetInt(name + Module.r<string>(457792050), 0);
 
                 // Falls back to 1 when the key is absent, although the field initializer is 0.
-                Radius = EditorPrefs.GetFloat(name + Module.u<string>(864535092), 1f);
-                HorizontalForward = EditorPrefs.GetFloat(name + Module.u<string>(-1921228169), 0.1f);
+                Radius = EditorPrefs.GetFloat(name + Module.r<string>(-2002929295), 1f);
+                HorizontalForward = EditorPrefs.GetFloat(name + Module.r<string>(815605194), 0.1f);
 
                 // Counts come back unchecked, so a stored 0 or a negative value is returned as it
                 // is.
                 VerticalCount = EditorPrefs.GetInt(name + Module.q<string>(-2039450063), 1);
-                HorizontalCount = EditorPrefs.GetInt(name + Module.s<string>(944830557), 1);
+                HorizontalCount = EditorPrefs.GetInt(name + Module.r<string>(-303014469), 1);
 
-                HorizontalWidth = EditorPrefs.GetFloat(name + Module.u<string>(1482929767), 0.1f);
+                HorizontalWidth = EditorPrefs.GetFloat(name + Module.t<string>(1591523932), 0.1f);
 
-                OffsetTopX = EditorPrefs.GetFloat(name + Module.u<string>(-1887432740), 0f);
-                OffsetTopY = EditorPrefs.GetFloat(name + Module.t<string>(-1491117189), 0f);
-                OffsetTopZ = EditorPrefs.GetFloat(name + Module.t<string>(1814289767), 0f);
+                OffsetTopX = EditorPrefs.GetFloat(name + Module.r<string>(-931908999), 0f);
+                OffsetTopY = EditorPrefs.GetFloat(name + Module.r<string>(1394481221), 0f);
+                OffsetTopZ = EditorPrefs.GetFloat(name + Module.q<string>(745498680), 0f);
                 RadiusTop = EditorPrefs.GetFloat(name + Module.t<string>(-719168317), 0.1f);
 
-                OffsetBottomX = EditorPrefs.GetFloat(name + Module.u<string>(1516725196), 0f);
-                OffsetBottomY = EditorPrefs.GetFloat(name + Module.s<string>(-1102128768), 0f);
-                OffsetBottomZ = EditorPrefs.GetFloat(name + Module.s<string>(553259761), 0f);
-                RadiusBottom = EditorPrefs.GetFloat(name + Module.u<string>(-2040537797), 0.1f);
+                OffsetBottomX = EditorPrefs.GetFloat(name + Module.s<string>(-896247841), 0f);
+                OffsetBottomY = EditorPrefs.GetFloat(name + Module.r<string>(1617963240), 0f);
+                OffsetBottomZ = EditorPrefs.GetFloat(name + Module.u<string>(-1501682874), 0f);
+                RadiusBottom = EditorPrefs.GetFloat(name + Module.s<string>(-797477934), 0.1f);
             }
         }
     }
