@@ -260,10 +260,10 @@ namespace SolsaRex
             if (this.hips == null)
                 return Module.t<string>(902608959);
 
-            this.rightUpperArm = this.animator.GetBoneTransform(HumanBodyBones.LeftLowerArm);
-            this.leftLowerArm = this.animator.GetBoneTransform(HumanBodyBones.RightLowerArm);
-            this.rightLowerArm = this.animator.GetBoneTransform(HumanBodyBones.LeftHand);
-            this.leftHand = this.animator.GetBoneTransform(HumanBodyBones.RightHand);
+            this.rightUpperArm = this.animator.GetBoneTransform(HumanBodyBones.RightHand);
+            this.leftLowerArm = this.animator.GetBoneTransform(HumanBodyBones.LeftLowerArm);
+            this.rightLowerArm = this.animator.GetBoneTransform(HumanBodyBones.RightLowerArm);
+            this.leftHand = this.animator.GetBoneTransform(HumanBodyBones.LeftHand);
             // The list is rebuilt on every successful validation, so bones from a previous avatar
             // never carry over.
             this.collectedBones = new List<Transform>();
