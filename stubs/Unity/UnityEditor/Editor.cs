@@ -283,7 +283,7 @@ namespace UnityEditor
     /// <summary>Assets are the files under the host's asset folder; an asset's GUID is its path.</summary>
     public static class AssetDatabase
     {
-        public static string assetFolder = Path.Combine(AppContext.BaseDirectory, "Assets");
+        static readonly string assetFolder = Path.Combine(AppContext.BaseDirectory, "Assets");
         internal static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 
         /// <summary>The files whose names hold every word of the filter, ignoring case.</summary>

@@ -30,7 +30,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
         public override int GetHashCode() => id;
-        public override string ToString() => name;
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.roots.ToArray().SelectMany(r => r.GetComponentsInChildren<T>()).ToArray();
