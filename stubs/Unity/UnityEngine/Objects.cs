@@ -116,7 +116,7 @@ namespace UnityEngine
             GetComponents<T>().Concat(transform.children.ToArray().SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
 
         public static GameObject Find(string name) =>
-            roots.ToArray().SelectMany(r => r.GetComponentsInChildren<Transform>()).FirstOrDefault(t => t.name == name)?.gameObject;
+            FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name)?.gameObject;
 
         internal override void Destroy()
         {
