@@ -16,7 +16,11 @@ namespace UniHumanoid
 
         void OnEnable()
         {
-            TPose(transform);
+            // The rig is built once: enabling the component again keeps the avatar it made.
+            if (GetComponent<Animator>().avatar == null)
+            {
+                TPose(transform);
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -50,8 +54,8 @@ namespace UniHumanoid
                 // create material
                 if (m_material == null)
                 {
-                    // Kept in the field, so a later OnEnable reuses this material instead of
-                    // creating another.
+                    // A material set in the inspector is used as it is; otherwise one is made
+                    // and kept in the field.
                     m_material = new Material(Shader.Find("VRM/MToon"));
                 }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using SolsaRex;
 using UniHumanoid;
 using UnityEngine;
@@ -57,6 +58,13 @@ namespace VRMSkirtTool.Tests
             var pose = avatar.GetComponent<HumanPoseTransfer>();
             Assert.Same(animator.avatar, pose.Avatar);
             Assert.NotEmpty(pose.Bones);
+
+            // Enabled again, it builds no second rig.
+            var builder = avatar.GetComponent<HumanBuilderTest>();
+            builder.enabled = false;
+            builder.enabled = true;
+            Assert.Single(avatar.transform.Cast<Transform>(), t => t.name == "Hips");
+            Assert.Single(avatar.GetComponents<SkinnedMeshRenderer>());
         }
     }
 }

@@ -151,6 +151,20 @@ namespace UnityEngine
     public class MonoBehaviour : Component
     {
         internal bool started;
+        bool isEnabled = true;
+
+        /// <summary>Turning it off calls OnDisable, turning it on again calls OnEnable.</summary>
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (value == isEnabled)
+                    return;
+                isEnabled = value;
+                SendMessage(this, value ? "OnEnable" : "OnDisable");
+            }
+        }
     }
 
     public class Transform : Component, IEnumerable
