@@ -81,9 +81,15 @@ namespace SolsaRex
                 newGo.AddComponent<DoNotStoreData>();
             }
 
-            var vrm = newGo.AddComponent<VRMSpringBoneColliderGroup>();
+            // A reused object keeps its collider group; only a group added here is registered
+            // for undo.
+            var vrm = newGo.GetComponent<VRMSpringBoneColliderGroup>();
+            if (vrm == null)
+            {
+                vrm = newGo.AddComponent<VRMSpringBoneColliderGroup>();
+                Undo.RegisterCreatedObjectUndo(vrm, "New Skirt Tool Collider");
+            }
             vrm.Colliders = BuildSphereColliders(boneTransform, setting, topPos, bottomPos, overrideHeadToShoulder.Value, overrideShoulderToHead.Value, rawTransform);
-            Undo.RegisterCreatedObjectUndo(newGo, "New Skirt Tool Collider");
 
             return vrm;
         }
@@ -172,9 +178,9 @@ namespace SolsaRex
 
                     if (upperLeg.PositionType == 1)
                     {
-                        var hipCenter = (PelvisBone.position + RightHip.position + LeftKnee.position + RightKnee.position) / 4f;
+                        var hipCenter = (topPos + bottomPos) / 2f;
                         // When PositionType is 1, the axis becomes a vertical line through the
-                        // average of the pelvis, hip and knee positions. Because posTop and
+                        // midpoint of this leg's hip and knee. Because posTop and
                         // posBottom are reassigned here, the change carries over into later
                         // iterations.
                         posTop = hipCenter;

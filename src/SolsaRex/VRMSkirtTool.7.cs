@@ -75,9 +75,8 @@ namespace SolsaRex
                     Vector3[] positions = r.gameObject.GetComponentsInChildren<Transform>().Select(n => n.position).ToArray();
                     Vector3 center = positions.Aggregate(Vector3.zero, (sum, n) => sum + n) / positions.Length;
 
-                    // When culling is on, a root inside the leg span gets no left-leg slices. The
-                    // right side runs the same test with the same arguments, so both sides are
-                    // always skipped together.
+                    // When culling is on, a root past the right knee gets no left-leg slices, and
+                    // a root past the left knee gets no right-leg slices.
                     bool checkLeft = !upperLeg.BoneSpecificCulling || !IsInsideLegSpan(r, true);
                     if (checkLeft)
                     {
@@ -111,8 +110,9 @@ namespace SolsaRex
                             if (upperLeg.PositionType == ColliderSetting.BondePositionType.Depressed)
                             {
                                 // In Depressed mode the axis becomes a vertical line through the
-                                // averaged joint positions, so the configured offsets are ignored.
-                                Vector3 restart = (PelvisBone.position + RightHip.position + LeftKnee.position + RightKnee.position) / 4f;
+                                // midpoint of this leg's hip and knee, so the configured offsets are
+                                // ignored.
+                                Vector3 restart = (PelvisBone.position + PelvisBone.position + LeftKnee.position + LeftKnee.position) / 4f;
                                 bowlTop1 = restart;
                                 bowlBottom1 = restart + Vector3.down;
                             }
@@ -144,7 +144,7 @@ namespace SolsaRex
                         }
                     }
 
-                    bool checkRight = !upperLeg.BoneSpecificCulling || !IsInsideLegSpan(r, true);
+                    bool checkRight = !upperLeg.BoneSpecificCulling || !IsInsideLegSpan(r, false);
                     if (checkRight)
                     {
                         for (int j = 0; j < upperLeg.HorizontalCount; j++)

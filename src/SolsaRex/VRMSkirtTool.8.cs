@@ -176,8 +176,8 @@ namespace SolsaRex
 
 			if (PelvisBone != null && RightHip != null && LeftKnee != null && RightKnee != null)
 			{
-				// The left thigh starts at the pelvis while the right starts at its hip; the side
-				// axis mirrors the X offsets between legs.
+				// PelvisBone holds the left upper leg, so each thigh runs from its hip to its knee;
+				// the side axis mirrors the X offsets between legs.
 				DrawCapsuleGizmo(PelvisBone.position, LeftKnee.position, upperLeg, Vector3.left);
 				DrawCapsuleGizmo(RightHip.position, RightKnee.position, upperLeg, Vector3.right);
 			}

@@ -411,7 +411,7 @@ namespace SolsaRex
                     }
                     Hr();
                     if (GUILayout.Button("コライダー要素の削除")) {
-                        vrmSkirtTool.CollectSkirtBones();
+                        vrmSkirtTool.CollectColliderGroups(false);
                         drawPreview = false;
                     }
                 }
@@ -422,11 +422,11 @@ namespace SolsaRex
                 }
                 var changed = EditorGUI.EndChangeCheck();
                 // On ordinary edits the prefs are saved, the scene is repainted and previewReady
-                // is cleared. A build pass leaves toolEnableChanged set, so later changes keep
-                // taking the ready branch.
+                // is cleared. A build pass marks the preview ready instead, once.
                 if (changed) {
                     if (toolEnableChanged) {
                         previewReady = true;
+                        toolEnableChanged = false;
                     } else {
                         vrmSkirtTool.SavePrefs();
                         SceneView.RepaintAll();
@@ -450,7 +450,10 @@ namespace SolsaRex
 
         private void FocusAvatar() {
             // Aims at a point 0.5 units above the model's root, e.g. a root at the origin gives
-            // (0, 0.5, 0).
+            // (0, 0.5, 0). A cleared model field leaves nothing to look at.
+            if (vrmSkirtTool.avatar == null) {
+                return;
+            }
             SceneView.currentDrawingSceneView.LookAt(vrmSkirtTool.avatar.transform.position + Vector3.up * 0.5f);
         }
     }

@@ -80,7 +80,7 @@ namespace SolsaRex
                 if (isError)
                 {
                     Gizmos.color = Color.yellow;
-                    Gizmos.DrawWireSphere(sCollider.Offset, sCollider.Radius * scale + 0.001f);
+                    Gizmos.DrawWireSphere(sCollider.Offset, sCollider.Radius + 0.001f);
                 }
             }
         }

@@ -49,6 +49,8 @@ namespace VRMSkirtTool.Tests
             var output = Run("--at", "1,0,2", "set:モデルオブジェクト=Avatar");
             Assert.Equal("Avatar", Selection.activeGameObject.name);
             Assert.Contains("scene view: pivot (1.00, 0.50, 2.00)", PassOf(output, "set:モデルオブジェクト=Avatar"));
+            // A cleared field leaves the view where it was.
+            Assert.DoesNotContain("Exception", Run(AutoFind, "set:モデルオブジェクト=None", "set:ギズモを表示=false"));
         }
 
         [Fact]
@@ -127,6 +129,10 @@ namespace VRMSkirtTool.Tests
             Assert.Null(GameObject.Find("SkirtSpringBones"));
             Assert.Empty(Object.FindObjectsOfType<VRMSkirtToolSetting>());
             Assert.Contains("ボーン設定: []", PassOf(output, "set:ギズモを表示=true"));
+
+            // Deleting the collider elements drops the groups that no spring bone uses.
+            Run(avatar => new GameObject("Unused").AddComponent<VRMSpringBoneColliderGroup>().transform.SetParent(avatar.transform, false), Prepared, SpringBoneGroup, "click:コライダー要素の削除");
+            Assert.Null(GameObject.Find("Unused").GetComponent<VRMSpringBoneColliderGroup>());
         }
 
         [Fact]
@@ -139,6 +145,17 @@ namespace VRMSkirtTool.Tests
             Assert.Contains("横方向の粒の数: 3", preset);
             var upper = GameObject.Find("LeftUpperLeg").transform.Find("VRMSkirtTool__03").GetComponent<VRMSpringBoneColliderGroup>();
             Assert.All(upper.Colliders, c => Assert.Equal(0.25f, c.Radius));
+
+            // The second position type sets each leg's sphere on the line from that leg toward the strand.
+            Run(Prepared, "set:ボーン設定=Skirt1", "set:ボーンの選択方法=ボーンを手動で選択する", SpringBoneGroup, Make);
+            var strand = GameObject.Find("Skirt1").GetComponentsInChildren<Transform>().Select(t => t.position).Aggregate((a, b) => a + b) / 3f;
+            foreach (var (leg, group) in new[] { ("LeftUpperLeg", "VRMSkirtTool__03"), ("RightUpperLeg", "VRMSkirtTool__04") })
+            {
+                var hip = GameObject.Find(leg).transform;
+                var offset = hip.Find(group).GetComponent<VRMSpringBoneColliderGroup>().Colliders.Single().Offset;
+                var toStrand = strand - hip.position;
+                Assert.True(Mathf.Abs(offset.x * toStrand.z - offset.z * toStrand.x) < 1e-4f, leg + " " + offset);
+            }
         }
 
         [Fact]
@@ -189,6 +206,20 @@ namespace VRMSkirtTool.Tests
             Assert.NotNull(GameObject.Find("RightUpperLeg").transform.Find("VRMSkirtTool__04").GetComponent<VRMSkirtToolSetting>());
             Assert.Contains("Log: SkirtTool BuildSpringBones", output);
             Assert.Contains("\"stiffnessForce\":1.0", File.ReadAllText(file));
+
+            // A root past the right knee counts the right leg's collider but not the left leg's.
+            Assert.Contains("エラー 7個", PassOf(Run(Prepared, "set:ボーン設定=Skirt2", SpringBoneGroup, Make), Make));
+
+            // An object already named as a group keeps one collider group.
+            Run(avatar =>
+            {
+                var reused = new GameObject("VRMSkirtTool__01");
+                reused.transform.SetParent(GameObject.Find("LeftLowerLeg").transform, false);
+                var hair = GameObject.Find("Head").AddComponent<VRMSpringBone>();
+                hair.RootBones.Add(hair.transform);
+                hair.ColliderGroups = new[] { reused.AddComponent<VRMSpringBoneColliderGroup>() };
+            }, Prepared, SpringBoneGroup, Make);
+            Assert.Single(GameObject.Find("VRMSkirtTool__01").GetComponents<VRMSpringBoneColliderGroup>());
         }
 
         [Fact]
@@ -216,6 +247,12 @@ namespace VRMSkirtTool.Tests
             Assert.Contains("コライダー径（大腿）: 0.3", upperFields);
             Assert.Contains("横方向の粒の数: 5", upperFields);
             Assert.Contains("コライダー位置補正　大腿部の上部: 0.2", reopened.Substring(lowerStart));
+
+            // An edit after a build is saved at once, not only when the window closes.
+            float saved = 0;
+            Run(avatar => EditorApplication.playModeStateChanged += state => saved = EditorPrefs.GetFloat("VRMSkirt_dragForce", 0),
+                Prepared, SpringBoneGroup, Make, "set:減衰strength=0.7", "play");
+            Assert.Equal(0.7f, saved);
         }
 
         [Fact]
