@@ -108,7 +108,7 @@ namespace SolsaRex
 
             if (f)
             {
-                collection.Candidates.AddRange(PelvisBone?.GetChildren().Where(PredicateCache.Instance.NameContainsSkirtKeyword).ToArray() ?? new Transform[0]);
+                collection.Candidates.AddRange(LeftHip?.GetChildren().Where(PredicateCache.Instance.NameContainsSkirtKeyword).ToArray() ?? new Transform[0]);
                 collection.Candidates.AddRange(RightHip?.GetChildren().Where(PredicateCache.Instance.NameContainsSecondaryKeyword).ToArray() ?? new Transform[0]);
             }
 

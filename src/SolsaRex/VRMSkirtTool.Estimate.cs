@@ -85,7 +85,7 @@ namespace SolsaRex
                             // Facing-based culling needs at least three horizontal slices. With
                             // two, the range of facing values is too coarse, and with one the
                             // facing formula would divide by zero.
-                            bool cullMore = PelvisBone != null && upperLeg.BoneSpecific && upperLeg.BoneSpecificCullingMore && upperLeg.HorizontalCount >= 3;
+                            bool cullMore = LeftHip != null && upperLeg.BoneSpecific && upperLeg.BoneSpecificCullingMore && upperLeg.HorizontalCount >= 3;
                             if (!cullMore)
                             {
                                 colliderCount += upperLeg.VerticalCount;
@@ -97,7 +97,7 @@ namespace SolsaRex
                             // thresholds below therefore leave the centre slice and the slices
                             // nearest it uncullable.
                             float facing = (j - (upperLeg.HorizontalCount - 1) * 0.5f) / (upperLeg.HorizontalCount - 1);
-                            Vector3 StandardTop = PelvisBone.transform.position;
+                            Vector3 StandardTop = LeftHip.transform.position;
                             Vector3 StandardBottom = LeftKnee.transform.position;
                             float halfDistance = Vector3.Distance(StandardTop, StandardBottom) / 2f;
                             // The offsets are scaled by half the hip-to-knee length and rotated
@@ -112,7 +112,7 @@ namespace SolsaRex
                                 // In Depressed mode the axis becomes a vertical line through the
                                 // midpoint of this leg's hip and knee, so the configured offsets are
                                 // ignored.
-                                Vector3 restart = (PelvisBone.position + PelvisBone.position + LeftKnee.position + LeftKnee.position) / 4f;
+                                Vector3 restart = (LeftHip.position + LeftHip.position + LeftKnee.position + LeftKnee.position) / 4f;
                                 bowlTop1 = restart;
                                 bowlBottom1 = restart + Vector3.down;
                             }

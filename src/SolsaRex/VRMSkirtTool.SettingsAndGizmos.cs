@@ -174,11 +174,11 @@ namespace SolsaRex
 
 			Handles.Label(Vector3.zero, "");
 
-			if (PelvisBone != null && RightHip != null && LeftKnee != null && RightKnee != null)
+			if (LeftHip != null && RightHip != null && LeftKnee != null && RightKnee != null)
 			{
-				// PelvisBone holds the left upper leg, so each thigh runs from its hip to its knee;
-				// the side axis mirrors the X offsets between legs.
-				DrawCapsuleGizmo(PelvisBone.position, LeftKnee.position, upperLeg, Vector3.left);
+				// Each thigh runs from its hip to its knee; the side axis mirrors the X offsets
+				// between legs.
+				DrawCapsuleGizmo(LeftHip.position, LeftKnee.position, upperLeg, Vector3.left);
 				DrawCapsuleGizmo(RightHip.position, RightKnee.position, upperLeg, Vector3.right);
 			}
 

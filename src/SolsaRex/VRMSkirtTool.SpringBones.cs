@@ -76,9 +76,8 @@ namespace SolsaRex
             var groupIndex = 0;
             var colliderGroups = new List<VRMSpringBoneColliderGroup>();
 
-            // The upper-leg check tests RightHip and PelvisBone but not LeftHip, because the left
-            // upper-leg group is anchored on PelvisBone.
-            var hasUpperLegs = LeftKnee != null && RightKnee != null && RightHip != null && PelvisBone != null
+            // Each upper-leg group is anchored on its hip and reaches to its knee.
+            var hasUpperLegs = LeftKnee != null && RightKnee != null && RightHip != null && LeftHip != null
                                && upperLeg.VerticalCount > 0;
             VRMSpringBoneColliderGroup leftUpperLegGroup = null;
             VRMSpringBoneColliderGroup rightUpperLegGroup = null;
@@ -143,7 +142,7 @@ namespace SolsaRex
                 // Upper-leg groups are made per root and take the root as an argument, so each
                 // root gets its own pair and adds to the collider count.
                 if (hasUpperLegs && IsInsideLegSpan(root, true)) {
-                    leftUpperLegGroup = CreateColliderGroup(++groupIndex, PelvisBone, upperLeg, PelvisBone.position,
+                    leftUpperLegGroup = CreateColliderGroup(++groupIndex, LeftHip, upperLeg, LeftHip.position,
                         LeftKnee.position, Vector3.left, Vector3.left, root);
                     colliderGroups.Add(leftUpperLegGroup);
                     colliderCount += leftUpperLegGroup.Colliders.Length;
@@ -165,7 +164,7 @@ namespace SolsaRex
                 if (vrmSpringBoneToolHands) {
                     if ((group = FindColliderGroup(leftHand)) != null)
                         colliderGroups.Add(group);
-                    if ((group = FindColliderGroup(rightUpperArm)) != null)
+                    if ((group = FindColliderGroup(rightHand)) != null)
                         colliderGroups.Add(group);
                 }
 
@@ -189,7 +188,7 @@ namespace SolsaRex
                 }
 
                 if (hasUpperLegs) {
-                    leftUpperLegGroup = CreateColliderGroup(++groupIndex, PelvisBone, upperLeg, PelvisBone.position,
+                    leftUpperLegGroup = CreateColliderGroup(++groupIndex, LeftHip, upperLeg, LeftHip.position,
                         LeftKnee.position, Vector3.left, null, null);
                     rightUpperLegGroup = CreateColliderGroup(++groupIndex, RightHip, upperLeg, RightHip.position,
                         RightKnee.position, Vector3.right, null, null);
@@ -209,7 +208,7 @@ namespace SolsaRex
                 if (vrmSpringBoneToolHands) {
                     if ((group = FindColliderGroup(leftHand)) != null)
                         colliderGroups.Add(group);
-                    if ((group = FindColliderGroup(rightUpperArm)) != null)
+                    if ((group = FindColliderGroup(rightHand)) != null)
                         colliderGroups.Add(group);
                 }
 

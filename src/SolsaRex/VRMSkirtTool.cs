@@ -18,14 +18,14 @@ namespace SolsaRex
         public static readonly string Prefix;
         AnimatorController animatorController;
         Animator animator;
-        Transform PelvisBone;
+        Transform LeftHip;
         Transform RightHip;
         Transform LeftKnee;
         Transform RightKnee;
         Transform LeftFoot;
         Transform RightFoot;
         Transform hips;
-        Transform rightUpperArm;
+        Transform rightHand;
         Transform leftLowerArm;
         Transform rightLowerArm;
         Transform leftHand;
@@ -228,8 +228,8 @@ namespace SolsaRex
             if (this.animator == null)
                 return Module.s<string>(-389224912);
 
-            this.PelvisBone = this.animator.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
-            if (this.PelvisBone == null)
+            this.LeftHip = this.animator.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
+            if (this.LeftHip == null)
                 return Module.r<string>(939050207);
 
             this.LeftKnee = this.animator.GetBoneTransform(HumanBodyBones.LeftLowerLeg);
@@ -260,7 +260,7 @@ namespace SolsaRex
             if (this.hips == null)
                 return Module.t<string>(902608959);
 
-            this.rightUpperArm = this.animator.GetBoneTransform(HumanBodyBones.RightHand);
+            this.rightHand = this.animator.GetBoneTransform(HumanBodyBones.RightHand);
             this.leftLowerArm = this.animator.GetBoneTransform(HumanBodyBones.LeftLowerArm);
             this.rightLowerArm = this.animator.GetBoneTransform(HumanBodyBones.RightLowerArm);
             this.leftHand = this.animator.GetBoneTransform(HumanBodyBones.LeftHand);
