@@ -127,7 +127,7 @@ namespace SolsaRex
 
             // A non-null result means no usable root; rootBones then stays empty from the reset
             // above.
-            if (FindRootName(ref bones) != null)
+            if (FilterRootBones(ref bones) != null)
             {
                 return;
             }
@@ -144,7 +144,7 @@ namespace SolsaRex
             }
         }
 
-        internal string FindRootName(ref Transform[] tx)
+        internal string FilterRootBones(ref Transform[] tx)
         {
             if (avatar == null)
             {

@@ -12,7 +12,7 @@ namespace SolsaRex
         /// Estimates bone and collider counts without creating anything. Both counts start at zero,
         /// and a setup with no root bones leaves both at zero, lower leg included.
         /// </summary>
-        internal void BuildSkirtColliders(out int newBonesCount, out int colliderCount)
+        internal void EstimateSkirtCounts(out int newBonesCount, out int colliderCount)
         {
             newBonesCount = 0;
             colliderCount = 0;

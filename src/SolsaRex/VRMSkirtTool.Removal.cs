@@ -64,7 +64,7 @@ namespace SolsaRex
             return result;
         }
 
-        internal int CollectColliderGroups(bool countOnly) {
+        internal int RemoveUnusedColliderGroups(bool countOnly) {
             int result = 0;
             // Each group is kept if any spring bone in the avatar lists it. The spring bones are
             // searched again for each group.

@@ -22,7 +22,7 @@ namespace SolsaRex
             RemoveSkirtSettings();
             if (rootBones.Length != 0)
                 PruneRootBones(ref rootBones, false);
-            CollectColliderGroups(false);
+            RemoveUnusedColliderGroups(false);
             var containerName = "SkirtSpringBones";
 
             // Only a direct child of the avatar with this exact name is reused or replaced; a

@@ -317,9 +317,9 @@ namespace SolsaRex
                         drawPreview = false;
                     }
                 }
-                var rootName = vrmSkirtTool.FindRootName(ref vrmSkirtTool.rootBones);
-                if (rootName != null && rootName != "") {
-                    EditorGUILayout.HelpBox(rootName, MessageType.Info);
+                var rootBonesMessage = vrmSkirtTool.FilterRootBones(ref vrmSkirtTool.rootBones);
+                if (rootBonesMessage != null && rootBonesMessage != "") {
+                    EditorGUILayout.HelpBox(rootBonesMessage, MessageType.Info);
                 }
                 if (GUILayout.Button("ボーンを収集し直す")) {
                     Undo.RecordObject(vrmSkirtTool, "SkirtTool ボーン収集");
@@ -392,26 +392,26 @@ namespace SolsaRex
                         // frame.
                         vrmSkirtTool.ResetAnimator();
                         VRMBoneNormalizer.EnforceTPose(vrmSkirtTool.avatar);
-                        // New colliders are built only when no existing collider groups are found.
-                        if (vrmSkirtTool.CollectColliderGroups(true) <= 0) {
-                            vrmSkirtTool.BuildSkirtColliders(out var added, out var err);
-                            EditorGUILayout.LabelField(string.Format("追加されたコライダー {0}個", added));
-                            EditorGUILayout.LabelField(string.Format("エラー {0}個", err));
+                        // The estimate is shown only when no collider group is left unused.
+                        if (vrmSkirtTool.RemoveUnusedColliderGroups(true) <= 0) {
+                            vrmSkirtTool.EstimateSkirtCounts(out var estimatedBones, out var estimatedColliders);
+                            EditorGUILayout.LabelField(string.Format("追加されたコライダー {0}個", estimatedBones));
+                            EditorGUILayout.LabelField(string.Format("エラー {0}個", estimatedColliders));
                         }
-                        var (done, total) = vrmSkirtTool.BuildSpringBones();
-                        UnityEngine.Debug.Log(string.Format("{0} {1} {2} {3}", "SkirtTool BuildSpringBones", System.DateTime.Now, done, total));
+                        var (springBoneCount, colliderCount) = vrmSkirtTool.BuildSpringBones();
+                        UnityEngine.Debug.Log(string.Format("{0} {1} {2} {3}", "SkirtTool BuildSpringBones", System.DateTime.Now, springBoneCount, colliderCount));
                         // Settings are exported only after the spring bones have been built, so
                         // the file matches what was applied.
                         vrmSkirtTool.ExportSettings();
                         UnityEngine.Debug.Log(string.Format("{0} {1}", "SkirtTool ExportSettings", System.DateTime.Now));
                         // Flags this pass so that the finally block marks the preview ready
                         // instead of saving the prefs and clearing it.
-                        toolEnableChanged = true;
+                        springBonesBuilt = true;
                         drawPreview = true;
                     }
                     Hr();
                     if (GUILayout.Button("コライダー要素の削除")) {
-                        vrmSkirtTool.CollectColliderGroups(false);
+                        vrmSkirtTool.RemoveUnusedColliderGroups(false);
                         drawPreview = false;
                     }
                 }
@@ -424,14 +424,14 @@ namespace SolsaRex
                 // On ordinary edits the prefs are saved, the scene is repainted and previewReady
                 // is cleared. A build pass marks the preview ready instead, once.
                 if (changed) {
-                    if (toolEnableChanged) {
+                    if (springBonesBuilt) {
                         previewReady = true;
-                        toolEnableChanged = false;
+                        springBonesBuilt = false;
                     } else {
                         vrmSkirtTool.SavePrefs();
                         SceneView.RepaintAll();
                         previewReady = false;
-                        toolEnableChanged = false;
+                        springBonesBuilt = false;
                     }
                 }
                 EditorGUILayout.EndScrollView();
@@ -446,7 +446,7 @@ namespace SolsaRex
 
         private bool drawPreview = false;
         private bool previewReady = false;
-        private bool toolEnableChanged = false;
+        private bool springBonesBuilt = false;
 
         private void FocusAvatar() {
             // Aims at a point 0.5 units above the model's root, e.g. a root at the origin gives

@@ -50,12 +50,12 @@ namespace SolsaRex
                 foreach (var bone in this.bonelist)
                 {
                     var limit = (sCollider.Radius + vrmSpringBone.m_hitRadius) * scale;
-                    var err = Vector3.Distance(center, bone.position);
+                    var distance = Vector3.Distance(center, bone.position);
 
                     // A bone is flagged when its centre lies within collider radius plus hit
                     // radius. With radius 0.1, hit radius 0.02 and scale 1 the limit is 0.12, and
                     // the 1.001 factor still flags 0.12012.
-                    if (err <= limit * 1.001f)
+                    if (distance <= limit * 1.001f)
                     {
                         isError = true;
                         Gizmos.color = Color.red;
