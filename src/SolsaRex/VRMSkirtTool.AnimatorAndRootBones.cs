@@ -60,53 +60,53 @@ namespace SolsaRex
 
             collection.Candidates = new List<Transform>();
 
-            var c = new List<Transform>(collectedBones);
-            c.Remove(hips);
+            var humanBones = new List<Transform>(collectedBones);
+            humanBones.Remove(hips);
 
             // Every leaf under the hips is walked upward while its parent has a single child and
             // is not a humanoid bone, giving the top of a straight chain.
-            foreach (var a in hips.GetComponentsInChildren<Transform>().Where(PredicateCache.Instance.IsLeafNotExcluded))
+            foreach (var leaf in hips.GetComponentsInChildren<Transform>().Where(PredicateCache.Instance.IsLeafNotExcluded))
             {
-                Transform b = a;
-                int k = 1;
+                Transform top = leaf;
+                int length = 1;
 
-                while (b.parent.childCount == 1 && !EditorHelpers.IsHumanBoneName(b.parent.name))
+                while (top.parent.childCount == 1 && !EditorHelpers.IsHumanBoneName(top.parent.name))
                 {
-                    b = b.parent;
-                    k++;
+                    top = top.parent;
+                    length++;
                 }
 
-                // k counts the chain's transforms; a lone leaf (k of 1) is not a chain and is
-                // skipped.
-                if (k >= 2)
+                // length counts the chain's transforms; a lone leaf (length of 1) is not a chain
+                // and is skipped.
+                if (length >= 2)
                 {
                     // A chain whose ancestors include a bone already collected (other than the
                     // hips) is treated as used and dropped.
-                    bool isRoot = b.Ancestors().Intersect(c).Count() == 0 && !EditorHelpers.IsHumanBoneName(b.name);
+                    bool isRoot = top.Ancestors().Intersect(humanBones).Count() == 0 && !EditorHelpers.IsHumanBoneName(top.name);
 
                     if (isRoot)
                     {
-                        Transform p = b.parent;
+                        Transform parent = top.parent;
 
                         // Parents with an equivalent name are folded in so the root sits at the
                         // top of a same-named run.
-                        while (p != null && EditorHelpers.AreEquivalentNames(b.name, p.name) && !EditorHelpers.IsHumanBoneName(b.parent.name))
+                        while (parent != null && EditorHelpers.AreEquivalentNames(top.name, parent.name) && !EditorHelpers.IsHumanBoneName(top.parent.name))
                         {
-                            b = p;
-                            p = b.parent;
+                            top = parent;
+                            parent = top.parent;
                         }
 
-                        if (b.name.IndexOf(Module.q<string>(66927602), System.StringComparison.OrdinalIgnoreCase) == -1)
+                        if (top.name.IndexOf(Module.q<string>(66927602), System.StringComparison.OrdinalIgnoreCase) == -1)
                         {
-                            collection.Candidates.Add(b);
+                            collection.Candidates.Add(top);
                         }
                     }
                 }
             }
 
-            bool f = hips.name == Module.u<string>(172575112);
+            bool hipsNameMatches = hips.name == Module.u<string>(172575112);
 
-            if (f)
+            if (hipsNameMatches)
             {
                 collection.Candidates.AddRange(LeftHip?.GetChildren().Where(PredicateCache.Instance.NameContainsSkirtKeyword).ToArray() ?? new Transform[0]);
                 collection.Candidates.AddRange(RightHip?.GetChildren().Where(PredicateCache.Instance.NameContainsSecondaryKeyword).ToArray() ?? new Transform[0]);
@@ -116,8 +116,7 @@ namespace SolsaRex
             // candidate nested under another candidate is dropped.
             for (int i = collection.Candidates.Count - 1; i >= 0; i--)
             {
-                bool ae = collection.Candidates[i].Ancestors().Skip(1).Any(collection.IsCandidate);
-                if (ae)
+                if (collection.Candidates[i].Ancestors().Skip(1).Any(collection.IsCandidate))
                 {
                     collection.Candidates.RemoveAt(i);
                 }
@@ -134,7 +133,7 @@ namespace SolsaRex
 
             rootBones = bones;
 
-            if (f)
+            if (hipsNameMatches)
             {
                 excludeRoot = false;
             }
@@ -144,51 +143,47 @@ namespace SolsaRex
             }
         }
 
-        internal string FilterRootBones(ref Transform[] tx)
+        internal string FilterRootBones(ref Transform[] bones)
         {
             if (avatar == null)
             {
                 return "";
             }
 
-            bool y = tx.Length == 1 && tx[0] != null && tx[0].childCount >= 6;
-
-            if (y)
+            if (bones.Length == 1 && bones[0] != null && bones[0].childCount >= 6)
             {
-                tx = tx[0].GetChildren().ToArray();
+                bones = bones[0].GetChildren().ToArray();
             }
 
             // Keeps only distinct, non-null bones that have children, are not already collected
             // and sit under the avatar.
-            tx = tx.Distinct().Where(delegate (Transform g)
+            bones = bones.Distinct().Where(delegate (Transform bone)
             {
-                if (g == null)
+                if (bone == null)
                 {
                     return false;
                 }
 
-                var scene = g.gameObject.scene;
-
-                if (scene.name == null)
+                if (bone.gameObject.scene.name == null)
                 {
                     return false;
                 }
 
-                if (collectedBones.Contains(g))
+                if (collectedBones.Contains(bone))
                 {
                     return false;
                 }
 
-                if (g.childCount <= 0)
+                if (bone.childCount <= 0)
                 {
                     return false;
                 }
 
-                return g.Ancestors().Contains(avatar.transform);
+                return bone.Ancestors().Contains(avatar.transform);
             }).ToArray();
 
             // An empty set yields a message string; null signals success to the caller.
-            if (tx.Length == 0)
+            if (bones.Length == 0)
             {
                 return Module.r<string>(1935434425);
             }
