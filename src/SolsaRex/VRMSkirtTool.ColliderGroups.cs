@@ -48,8 +48,7 @@ namespace SolsaRex
                         for (int j = 0; j < springs.Length; j++)
                         {
                             var springbone = springs[j];
-                            var current_contains = springbone.ColliderGroups.Contains(oldGroup);
-                            if (current_contains)
+                            if (springbone.ColliderGroups.Contains(oldGroup))
                             {
                                 // The spring bone is recorded before its ColliderGroups array is
                                 // replaced, so an undo restores the old array.
@@ -83,15 +82,15 @@ namespace SolsaRex
 
             // A reused object keeps its collider group; only a group added here is registered
             // for undo.
-            var vrm = newGo.GetComponent<VRMSpringBoneColliderGroup>();
-            if (vrm == null)
+            var group = newGo.GetComponent<VRMSpringBoneColliderGroup>();
+            if (group == null)
             {
-                vrm = newGo.AddComponent<VRMSpringBoneColliderGroup>();
-                Undo.RegisterCreatedObjectUndo(vrm, "New Skirt Tool Collider");
+                group = newGo.AddComponent<VRMSpringBoneColliderGroup>();
+                Undo.RegisterCreatedObjectUndo(group, "New Skirt Tool Collider");
             }
-            vrm.Colliders = BuildSphereColliders(boneTransform, setting, topPos, bottomPos, overrideHeadToShoulder.Value, overrideShoulderToHead.Value, rawTransform);
+            group.Colliders = BuildSphereColliders(boneTransform, setting, topPos, bottomPos, overrideHeadToShoulder.Value, overrideShoulderToHead.Value, rawTransform);
 
-            return vrm;
+            return group;
         }
 
         VRMSpringBoneColliderGroup.SphereCollider[] BuildSphereColliders(
@@ -145,7 +144,7 @@ namespace SolsaRex
                     vr = 0.5f;
                 }
                 var vertical_position = Vector3.LerpUnclamped(posTop, posBottom, vr);
-                var larger = Mathf.LerpUnclamped(setting.RadiusTop, setting.RadiusBottom, vr) * length;
+                var rowRadius = Mathf.LerpUnclamped(setting.RadiusTop, setting.RadiusBottom, vr) * length;
                 // The sphere is sized in world units, but the collider radius is stored in the
                 // bone's local space. Dividing by the bone's largest scale converts it.
                 var multiplier = EditorHelpers.GetMaxScale(boneTransform);
@@ -153,8 +152,8 @@ namespace SolsaRex
                 for (int j = 0; j < setting.HorizontalCount; j++)
                 {
                     var worldPosition = vertical_position;
-                    var horizonalLarge = 0f;
-                    var horizonalFactor = 0f;
+                    var horizontalOffset = 0f;
+                    var forwardOffset = 0f;
                     var hr = 0f;
                     if (setting.HorizontalCount > 1)
                     {
@@ -162,21 +161,21 @@ namespace SolsaRex
                         // HorizontalCount 5, j = 0..4 gives hr = -0.5, -0.25, 0, 0.25, 0.5, so
                         // only the two outer spheres pass the ±0.26 culling test below.
                         hr = (j - (setting.HorizontalCount - 1) * 0.5f) / (setting.HorizontalCount - 1);
-                        horizonalLarge = setting.HorizontalWidth * length * hr;
-                        horizonalFactor = Mathf.Abs(setting.HorizontalForward * length * hr);
+                        horizontalOffset = setting.HorizontalWidth * length * hr;
+                        forwardOffset = Mathf.Abs(setting.HorizontalForward * length * hr);
                     }
 
                     if (!hasLowerLeg)
                     {
                         colliders.Add(new VRMSpringBoneColliderGroup.SphereCollider
                         {
-                            Offset = boneTransform.InverseTransformPoint(worldPosition + rotation * (shoulderToHead * horizonalLarge)),
-                            Radius = larger / multiplier
+                            Offset = boneTransform.InverseTransformPoint(worldPosition + rotation * (shoulderToHead * horizontalOffset)),
+                            Radius = rowRadius / multiplier
                         });
                         continue;
                     }
 
-                    if (upperLeg.PositionType == 1)
+                    if (upperLeg.PositionType == ColliderSetting.BondePositionType.Depressed)
                     {
                         var hipCenter = (topPos + bottomPos) / 2f;
                         // When PositionType is 1, the axis becomes a vertical line through the
@@ -218,9 +217,9 @@ namespace SolsaRex
 
                     // Moves the sphere inward by the interpolated radius, less its own radius, so
                     // its outer surface lines up with the larger profile.
-                    var worldBase = worldPosition + dir * (larger - setting.Radius * multiplier);
-                    worldBase += Quaternion.AngleAxis(90f, posTop - posBottom) * dir * horizonalLarge;
-                    worldBase += dir * horizonalFactor;
+                    var worldBase = worldPosition + dir * (rowRadius - setting.Radius * multiplier);
+                    worldBase += Quaternion.AngleAxis(90f, posTop - posBottom) * dir * horizontalOffset;
+                    worldBase += dir * forwardOffset;
 
                     colliders.Add(new VRMSpringBoneColliderGroup.SphereCollider
                     {

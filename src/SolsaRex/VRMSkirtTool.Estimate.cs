@@ -25,7 +25,7 @@ namespace SolsaRex
 
             if (upperLeg.BoneSpecific)
             {
-                List<Transform> ret = new List<Transform>();
+                List<Transform> springRoots = new List<Transform>();
 
                 for (int a = 0; a < rootBones.Length; a++)
                 {
@@ -40,7 +40,7 @@ namespace SolsaRex
                     // replaced by all of its direct children.
                     if (!excludeRoot)
                     {
-                        ret.Add(p);
+                        springRoots.Add(p);
                         continue;
                     }
 
@@ -55,18 +55,18 @@ namespace SolsaRex
                     }
                     if (hasLeafChild)
                     {
-                        ret.Add(p);
+                        springRoots.Add(p);
                         continue;
                     }
 
                     foreach (Transform j in p)
                     {
-                        ret.Add(j);
+                        springRoots.Add(j);
                     }
                 }
 
                 #region Upper Leg
-                foreach (Transform r in ret)
+                foreach (Transform r in springRoots)
                 {
                     newBonesCount++;
 
@@ -104,22 +104,22 @@ namespace SolsaRex
                             // into the leg's frame, so the same settings fit avatars of different
                             // sizes.
                             Quaternion rotation = Quaternion.FromToRotation(Vector3.up, StandardTop - StandardBottom);
-                            Vector3 bowlTop1 = StandardTop + rotation * (Vector3.up * upperLeg.OffsetTopY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetTopZ * halfDistance) + rotation * (Vector3.left * upperLeg.OffsetTopX * halfDistance);
-                            Vector3 bowlBottom1 = StandardBottom + rotation * (Vector3.up * upperLeg.OffsetBottomY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetBottomZ * halfDistance) + rotation * (Vector3.left * upperLeg.OffsetBottomX * halfDistance);
+                            Vector3 axisTop = StandardTop + rotation * (Vector3.up * upperLeg.OffsetTopY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetTopZ * halfDistance) + rotation * (Vector3.left * upperLeg.OffsetTopX * halfDistance);
+                            Vector3 axisBottom = StandardBottom + rotation * (Vector3.up * upperLeg.OffsetBottomY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetBottomZ * halfDistance) + rotation * (Vector3.left * upperLeg.OffsetBottomX * halfDistance);
 
                             if (upperLeg.PositionType == ColliderSetting.BondePositionType.Depressed)
                             {
                                 // In Depressed mode the axis becomes a vertical line through the
                                 // midpoint of this leg's hip and knee, so the configured offsets are
                                 // ignored.
-                                Vector3 restart = (LeftHip.position + LeftHip.position + LeftKnee.position + LeftKnee.position) / 4f;
-                                bowlTop1 = restart;
-                                bowlBottom1 = restart + Vector3.down;
+                                Vector3 legMidpoint = (LeftHip.position + LeftHip.position + LeftKnee.position + LeftKnee.position) / 4f;
+                                axisTop = legMidpoint;
+                                axisBottom = legMidpoint + Vector3.down;
                             }
 
                             // Closest is the foot of the perpendicular from the strand center to
                             // the leg axis, and vector points from the axis toward the strand.
-                            Vector3 closest = bowlTop1 + Vector3.Project(center - bowlTop1, bowlBottom1 - bowlTop1);
+                            Vector3 closest = axisTop + Vector3.Project(center - axisTop, axisBottom - axisTop);
                             Vector3 dist = center - closest;
                             Vector3 vector = dist.normalized;
 
@@ -128,7 +128,7 @@ namespace SolsaRex
                             // the strand lies on. Each branch then culls the slices that face away
                             // from the strand, judged by where the center sits relative to the
                             // root.
-                            if ((Quaternion.AngleAxis(90f, bowlTop1 - bowlBottom1) * vector).x < 0f)
+                            if ((Quaternion.AngleAxis(90f, axisTop - axisBottom) * vector).x < 0f)
                             {
                                 culled = (center.x > r.position.x && facing > 0.26f) || (center.x < r.position.x && facing < -0.26f);
                             }
@@ -161,17 +161,17 @@ namespace SolsaRex
                             Vector3 StandardBottom = RightKnee.transform.position;
                             float halfDistance = Vector3.Distance(StandardTop, StandardBottom) / 2f;
                             Quaternion rotation = Quaternion.FromToRotation(Vector3.up, StandardTop - StandardBottom);
-                            Vector3 bowlTop1 = StandardTop + rotation * (Vector3.up * upperLeg.OffsetTopY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetTopZ * halfDistance) + rotation * (Vector3.right * upperLeg.OffsetTopX * halfDistance);
-                            Vector3 bowlBottom1 = StandardBottom + rotation * (Vector3.up * upperLeg.OffsetBottomY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetBottomZ * halfDistance) + rotation * (Vector3.right * upperLeg.OffsetBottomX * halfDistance);
+                            Vector3 axisTop = StandardTop + rotation * (Vector3.up * upperLeg.OffsetTopY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetTopZ * halfDistance) + rotation * (Vector3.right * upperLeg.OffsetTopX * halfDistance);
+                            Vector3 axisBottom = StandardBottom + rotation * (Vector3.up * upperLeg.OffsetBottomY * halfDistance) + rotation * (Vector3.forward * upperLeg.OffsetBottomZ * halfDistance) + rotation * (Vector3.right * upperLeg.OffsetBottomX * halfDistance);
 
                             if (upperLeg.PositionType == ColliderSetting.BondePositionType.Depressed)
                             {
-                                Vector3 restart = (RightHip.position + RightHip.position + RightKnee.position + RightKnee.position) / 4f;
-                                bowlTop1 = restart;
-                                bowlBottom1 = restart + Vector3.down;
+                                Vector3 legMidpoint = (RightHip.position + RightHip.position + RightKnee.position + RightKnee.position) / 4f;
+                                axisTop = legMidpoint;
+                                axisBottom = legMidpoint + Vector3.down;
                             }
 
-                            Vector3 closest = bowlTop1 + Vector3.Project(center - bowlTop1, bowlBottom1 - bowlTop1);
+                            Vector3 closest = axisTop + Vector3.Project(center - axisTop, axisBottom - axisTop);
                             Vector3 dist = center - closest;
                             Vector3 vector = dist.normalized;
 
@@ -179,7 +179,7 @@ namespace SolsaRex
                             // The right leg uses the mirrored offsets and the culling conditions
                             // swapped relative to the left leg, so both legs cull their
                             // outward-facing slices the same way.
-                            if ((Quaternion.AngleAxis(90f, bowlTop1 - bowlBottom1) * vector).x < 0f)
+                            if ((Quaternion.AngleAxis(90f, axisTop - axisBottom) * vector).x < 0f)
                             {
                                 culled = (center.x > r.position.x && facing < -0.26f) || (center.x < r.position.x && facing > 0.26f);
                             }
