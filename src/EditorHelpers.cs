@@ -13,8 +13,7 @@ internal class EditorHelpers {
 		boneName = new System.Text.RegularExpressions.Regex(Module.u<string>(1697651235)).Replace(boneName, "");
 		// The variant list is built once on first call and cached in a static field for later
 		// calls.
-		bool needsBuild = (boneNameVariants==null);
-		if(needsBuild) {
+		if(boneNameVariants==null) {
 			string[] baseNames = System.Linq.Enumerable.ToArray(
 				System.Linq.Enumerable.Concat(
 					System.Enum.GetNames(typeof(UnityEngine.HumanBodyBones)),
@@ -150,7 +149,7 @@ internal class EditorHelpers {
 		) {
 			// Points are spaced evenly over a full turn; for 16 segments each step is 22.5
 			// degrees.
-			float fraction = (float)i/(float)segments;
+			float fraction = (float)i/segments;
 			float cos = UnityEngine.Mathf.Cos(
 				fraction * 2.0f * UnityEngine.Mathf.PI
 			);
@@ -243,8 +242,7 @@ internal class EditorHelpers {
 				child.position,
 				radius
 			);
-			bool hasChildren = child.childCount>0;
-			if(hasChildren) {
+			if(child.childCount>0) {
 				EditorHelpers.DrawChildBones(
 					child,
 					radius
@@ -257,13 +255,12 @@ internal class EditorHelpers {
 		string[] guids = AssetDatabase.FindAssets(
 			Module.t<string>(-703141189)
 		);
-		string[] candidates = guids;
 		int i = 0;
 		for(;
-			i<candidates.Length;
+			i<guids.Length;
 			i++
 		) {
-			string guid = candidates[i];
+			string guid = guids[i];
 			string path = AssetDatabase.GUIDToAssetPath(guid);
 			bool found;
 			// A GUID can map to a folder path; File.Exists filters those out before the file name
@@ -334,14 +331,12 @@ internal class EditorHelpers {
 					child,
 					null
 				);
-				bool deeper = depth>maxDepth;
-				if(deeper) {
+				if(depth>maxDepth) {
 					maxDepth = depth;
 				}
 			}
 		}
-		int result = maxDepth+1;
-		return result;
+		return maxDepth+1;
 	}
 	/// <summary>
 	/// Compares dot-separated numeric versions part by part, padding the shorter with zeros, so
@@ -386,12 +381,10 @@ internal class EditorHelpers {
 			} else {
 				secondValue = 0;
 			}
-			bool isLess = firstValue<secondValue;
-			if(isLess) {
+			if(firstValue<secondValue) {
 				return -1;
 			}
-			bool isGreater = firstValue>secondValue;
-			if(isGreater) {
+			if(firstValue>secondValue) {
 				return 1;
 			}
 		}
@@ -514,8 +507,7 @@ internal class EditorHelpers {
 				pattern
 			)
 		);
-		bool success = match.Success;
-		if(success) {
+		if(match.Success) {
 			// Group 1 of the key pattern is taken as the JSON payload; if the pattern has no first
 			// group the value is empty and FromJsonOverwrite receives an empty string.
 			string json = match.Groups[

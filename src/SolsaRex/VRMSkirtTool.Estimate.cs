@@ -17,8 +17,7 @@ namespace SolsaRex
             newBonesCount = 0;
             colliderCount = 0;
 
-            bool isSkirt = rootBones.Length != 0;
-            if (!isSkirt)
+            if (rootBones.Length == 0)
             {
                 return;
             }

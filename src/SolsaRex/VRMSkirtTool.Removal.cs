@@ -14,12 +14,11 @@ namespace SolsaRex
             int result = 0;
             // A spring bone with a root both at a bone's ancestor and under it is counted once for
             // each.
-            var targets = bones;
             // ToArray snapshots the components first, because spring bones left with no roots are
             // destroyed inside the loop.
             foreach (var ts in avatar.GetComponentsInChildren<VRMSpringBone>().ToArray())
             {
-                foreach (var bone in targets)
+                foreach (var bone in bones)
                 {
                     // GetComponentsInChildren includes the bone's own Transform, so a root set on
                     // the chosen bone itself is matched here.

@@ -62,8 +62,7 @@ namespace SolsaRex
             // The test reads the depth key of the first entry holding the highest count, not the
             // count itself. Example: depths 3, 3, 5 give {3:2, 5:1}, so the max is 2, the first
             // match is depth 3, and the result is false.
-            bool tooManyBones = bodyPartExceed.Key >= 4;
-            return tooManyBones;
+            return bodyPartExceed.Key >= 4;
         }
 
         /// <summary>

@@ -115,14 +115,13 @@ namespace SolsaRex
         private void SceneView_onSceneGUI(SceneView obj) {
 
             Handles.BeginGUI();
-            var active = vrmSkirtTool != null;
             // Runs a queued action once inside a scene view GUI pass, where
             // SceneView.currentDrawingSceneView is set, then clears it so it does not repeat.
             if (onGUIOnce != null) {
                 onGUIOnce();
                 onGUIOnce = null;
             }
-            if (active) {
+            if (vrmSkirtTool != null) {
                 vrmSkirtTool.DrawColliderGizmos();
             }
 
@@ -131,8 +130,7 @@ namespace SolsaRex
 
 
         private void EditorApplication_playModeStateChanged(UnityEditor.PlayModeStateChange obj) {
-            var exitingPlayMode = obj == PlayModeStateChange.ExitingPlayMode;
-            if (exitingPlayMode) {
+            if (obj == PlayModeStateChange.ExitingPlayMode) {
                 gizmoMap.Clear();
                 // Collects every setting's gizmo flag by instance ID just before play mode ends,
                 // so the flags can be written back after the editor reloads the scene state.
@@ -146,8 +144,7 @@ namespace SolsaRex
             // the flags saved in the first, and settings whose IDs no longer resolve are skipped.
             foreach (var i in gizmoMap) {
                 var setting = EditorUtility.InstanceIDToObject(i.Key) as VRMSkirtToolSetting;
-                var valid = setting != null;
-                if (valid) {
+                if (setting != null) {
                     setting.gizmo = i.Value;
                 }
             }
