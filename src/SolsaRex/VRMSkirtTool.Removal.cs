@@ -106,50 +106,50 @@ namespace SolsaRex
                     }
                     catch
                     {
-                        foreach (var l in old.GetComponents<VRMSpringBone>().ToArray())
+                        foreach (var springBone in old.GetComponents<VRMSpringBone>().ToArray())
                         {
-                            var dnsd = l.GetComponent<DoNotStoreData>();
+                            var dnsd = springBone.GetComponent<DoNotStoreData>();
                             if (dnsd != null)
                             {
                                 Undo.DestroyObjectImmediate(dnsd);
                             }
-                            var vskts = l.GetComponent<VRMSkirtToolSetting>();
+                            var vskts = springBone.GetComponent<VRMSkirtToolSetting>();
                             if (vskts != null)
                             {
                                 Undo.DestroyObjectImmediate(vskts);
                             }
-                            Undo.DestroyObjectImmediate(l);
+                            Undo.DestroyObjectImmediate(springBone);
                         }
                     }
                 }
             }
             // Snapshot taken because each entry's GameObject is destroyed in the loop.
-            foreach (var m in avatar.GetComponentsInChildren<VRMSkirtToolSetting>().ToArray())
+            foreach (var setting in avatar.GetComponentsInChildren<VRMSkirtToolSetting>().ToArray())
             {
                 try
                 {
-                    Undo.DestroyObjectImmediate(m.gameObject);
+                    Undo.DestroyObjectImmediate(setting.gameObject);
                 }
                 catch
                 {
                     // After a failed destroy, the setting or its object may already be gone. The
                     // check keeps the fallback from touching destroyed objects.
-                    if (m != null && m.gameObject != null)
+                    if (setting != null && setting.gameObject != null)
                     {
-                        var go = m.gameObject;
-                        foreach (var n in go.GetComponents<VRMSpringBoneColliderGroup>().ToArray())
+                        var go = setting.gameObject;
+                        foreach (var group in go.GetComponents<VRMSpringBoneColliderGroup>().ToArray())
                         {
-                            var dnsd = n.GetComponent<DoNotStoreData>();
+                            var dnsd = group.GetComponent<DoNotStoreData>();
                             if (dnsd != null)
                             {
                                 Undo.DestroyObjectImmediate(dnsd);
                             }
-                            var vskts = n.GetComponent<VRMSkirtToolSetting>();
+                            var vskts = group.GetComponent<VRMSkirtToolSetting>();
                             if (vskts != null)
                             {
                                 Undo.DestroyObjectImmediate(vskts);
                             }
-                            Undo.DestroyObjectImmediate(n);
+                            Undo.DestroyObjectImmediate(group);
                         }
                     }
                 }

@@ -43,26 +43,26 @@ namespace SolsaRex
         /// </summary>
         private bool HasManyRootBoneGroups()
         {
-            Dictionary<int, int> bodyParts = new Dictionary<int, int>();
+            Dictionary<int, int> rootsPerDepth = new Dictionary<int, int>();
 
             foreach (Transform rootBone in rootBones)
             {
-                int part = EditorHelpers.GetHierarchyDepth(rootBone, null);
+                int depth = EditorHelpers.GetHierarchyDepth(rootBone, null);
 
-                if (!bodyParts.ContainsKey(part))
-                    bodyParts[part] = 1;
+                if (!rootsPerDepth.ContainsKey(depth))
+                    rootsPerDepth[depth] = 1;
                 else
-                    bodyParts[part]++;
+                    rootsPerDepth[depth]++;
             }
 
             CountFilter filter = new CountFilter();
-            filter.targetValue = bodyParts.Values.Max();
-            var bodyPartExceed = bodyParts.FirstOrDefault(filter.MatchesValue);
+            filter.targetValue = rootsPerDepth.Values.Max();
+            var mostCommonDepth = rootsPerDepth.FirstOrDefault(filter.MatchesValue);
 
             // The test reads the depth key of the first entry holding the highest count, not the
             // count itself. Example: depths 3, 3, 5 give {3:2, 5:1}, so the max is 2, the first
             // match is depth 3, and the result is false.
-            return bodyPartExceed.Key >= 4;
+            return mostCommonDepth.Key >= 4;
         }
 
         /// <summary>

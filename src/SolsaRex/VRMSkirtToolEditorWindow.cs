@@ -51,14 +51,14 @@ namespace SolsaRex
             });
         }
 
-        private static void ColliderSettingField(VRMSkirtTool.ColliderSetting setting, string name, bool bind) {
+        private static void ColliderSettingField(VRMSkirtTool.ColliderSetting setting, string name, bool boneSpecific) {
             setting.Group = EditorGUILayout.BeginFoldoutHeaderGroup(setting.Group, name);
             if (setting.Group) {
                 var so = new SerializedObject(setting);
-                if (bind) {
+                if (boneSpecific) {
                     var f = so.FindProperty("BoneSpecific");
                     EditorGUILayout.PropertyField(f, new GUIContent("横方向ボーンの向いている向き"));
-                    bind = f.boolValue;
+                    boneSpecific = f.boolValue;
                 }
                 var groupOptions = new GUIContent[] { new GUIContent("対象となるボーンを自動走査する"), new GUIContent("ボーンを手動で選択する") };
                 var popupValues = new int[] { 0, 1 };
@@ -68,7 +68,7 @@ namespace SolsaRex
                 EditorGUILayout.PropertyField(so.FindProperty("OffsetTopY"), new GUIContent("コライダー位置補正　大腿部の上部"));
                 EditorGUILayout.PropertyField(so.FindProperty("OffsetBottomY"), new GUIContent("コライダー位置補正　ひざ下の下部"));
                 Hr();
-                if (bind) {
+                if (boneSpecific) {
                     EditorGUILayout.Slider(so.FindProperty("RadiusTop"), 0, 1, new GUIContent("横方向ボーンのX成分（左右方向）"));
                     EditorGUILayout.Slider(so.FindProperty("OffsetTopX"), -1, 1, new GUIContent("横方向ボーンのY成分（上下方向）"));
                 } else {
@@ -81,7 +81,7 @@ namespace SolsaRex
                 EditorGUILayout.Slider(so.FindProperty("RadiusBottom"), 0, 2, new GUIContent("横方向の粒の間隔"));
                 EditorGUILayout.Slider(so.FindProperty("HorizontalWidth"), 0, 4, new GUIContent("横方向の粒の広がり"));
                 EditorGUILayout.IntSlider(so.FindProperty("HorizontalCount"), 0, 10, new GUIContent("横方向の粒の数"));
-                if (!bind) {
+                if (!boneSpecific) {
                     EditorGUILayout.Slider(so.FindProperty("OffsetBottomZ"), -1, 1, new GUIContent("コライダーの前後方向の傾き"));
                     EditorGUILayout.Slider(so.FindProperty("OffsetBottomX"), -1, 1, new GUIContent("コライダーの左右方向の傾き"));
                 }

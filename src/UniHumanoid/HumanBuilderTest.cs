@@ -29,26 +29,26 @@ namespace UniHumanoid
             // The rig is built with the root at the origin, so the avatar is created from an
             // origin-based T-pose. The finally block restores the position even if building
             // throws.
-            var m_position = root.position;
+            var position = root.position;
             root.position = Vector3.zero;
 
             try
             {
-                var transforms = new BoneRigBuilder(root);
+                var builder = new BoneRigBuilder(root);
                 // Order matters because each call needs bones made by earlier calls. With the root
                 // at the origin, Hips sits at y 0.8, Spine at 1.0, Chest at 1.1, Neck at 1.3 and
                 // Head at 1.4.
-                transforms.AddHips(0.8f, 0.2f);
-                transforms.AddSpine(0.1f);
-                transforms.AddChest(0.2f);
-                transforms.AddUpperChest(0.1f);
-                transforms.AddNeck(0.2f);
-                transforms.AddArms(0.1f, 0.3f, 0.3f, 0.1f);
-                transforms.AddLegs(0.1f, 0.3f, 0.4f, 0.1f, 0.1f);
+                builder.AddHips(0.8f, 0.2f);
+                builder.AddSpine(0.1f);
+                builder.AddChest(0.2f);
+                builder.AddUpperChest(0.1f);
+                builder.AddNeck(0.2f);
+                builder.AddArms(0.1f, 0.3f, 0.3f, 0.1f);
+                builder.AddLegs(0.1f, 0.3f, 0.4f, 0.1f, 0.1f);
 
                 // create avatar
                 var animator = GetComponent<Animator>();
-                var avatarDescription = AvatarDescription.Create(transforms.BoneTransforms);
+                var avatarDescription = AvatarDescription.Create(builder.BoneTransforms);
                 animator.avatar = avatarDescription.CreateAvatar(root);
 
                 // create material
@@ -75,7 +75,7 @@ namespace UniHumanoid
             }
             finally
             {
-                root.position = m_position;
+                root.position = position;
             }
         }
 
