@@ -177,13 +177,13 @@ namespace SolsaRex
 
                     if (upperLeg.PositionType == ColliderSetting.BondePositionType.Depressed)
                     {
-                        var hipCenter = (topPos + bottomPos) / 2f;
-                        // When PositionType is 1, the axis becomes a vertical line through the
+                        var legMidpoint = (topPos + bottomPos) / 2f;
+                        // In Depressed mode the axis becomes a vertical line through the
                         // midpoint of this leg's hip and knee. Because posTop and
                         // posBottom are reassigned here, the change carries over into later
                         // iterations.
-                        posTop = hipCenter;
-                        posBottom = hipCenter + Vector3.down;
+                        posTop = legMidpoint;
+                        posBottom = legMidpoint + Vector3.down;
                     }
 
                     // This is the point on the top-to-bottom axis nearest the leg centre. The
